@@ -65,7 +65,7 @@ public class WatchdogUpdateManager
         _configStorage = configStorage;
     }
 
-    public async Task<(UpdateResult UpdateResult, string Message)> TryUpdateAsync(string startScriptPath, Func<UpdateResult, string, Task>? beforeRestart = null, CancellationToken token = default, bool restartOs = true)
+    public async Task<(UpdateResult Result, string Message)> TryUpdateAsync(string startScriptPath, Func<UpdateResult, string, Task>? beforeRestart = null, CancellationToken token = default, bool restartOs = true)
     {
         StampUpdateTry = DateTime.Now;
 

@@ -101,8 +101,7 @@ namespace Watchdog.App.Services
                 NotificationManager.ShowInfo(
                     "Watchdog",
                     message,
-                    icon: NotificationIcon.Information,
-                    centering: true);
+                    icon: NotificationIcon.Information);
             }
             catch (Exception ex)
             {
@@ -148,8 +147,7 @@ namespace Watchdog.App.Services
                 NotificationManager.ShowInfo(
                     "Watchdog",
                     message,
-                    icon: NotificationIcon.Information,
-                    centering: true);
+                    icon: NotificationIcon.Information);
 
                 return message;
             }
@@ -178,15 +176,14 @@ namespace Watchdog.App.Services
                 $"утиліту автоматичного перезапуску Kiosk.App. " +
                 $"Продовжити?";
 
-            // Only onYesAction stops the host. Choosing No just logs and leaves everything
+            // Only onOk stops the host. Choosing No just logs and leaves everything
             // running.
             NotificationManager.ShowConfirm(
                 title: $"Watchdog УВАГА!",
                 message: message,
                 buttons: NotificationButtons.YesNo,
                 icon: NotificationIcon.Question,
-                centering: true,
-                onYesAction: () =>
+                onOk: () =>
                 {
                     _logger.LogWarning($"Користувач підтвердив вимкнення Kiosk.App. Завершуємо роботу...");
 
@@ -197,7 +194,7 @@ namespace Watchdog.App.Services
                     // before the services' StopAsync calls.
                     _logger.LogInformation($"Виконується термінація всіх підконтрольних ресурсів...");
                 },
-                onNoAction: () =>
+                onCancel: () =>
                 {
                     _logger.LogWarning($"Користувач НЕ підтвердив вимкнення Kiosk.App.");
                 }

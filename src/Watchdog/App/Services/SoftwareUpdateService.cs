@@ -38,7 +38,7 @@ public class SoftwareUpdateService : BackgroundService
       {
         if (ShouldUpdate())
         {
-          var result = await _updateManager.TryUpdateAsync(WatchdogPathHelper.StartScriptPath, cancellation: stoppingToken, restartOnFinish: _settingsConfig.RestartOsAfterUpdate);
+          var result = await _updateManager.TryUpdateAsync(WatchdogPathHelper.StartScriptPath, token: stoppingToken, restartOs: _settingsConfig.RestartOsAfterUpdate);
 
           if (result.Result == UpdateResult.Updated)
           {

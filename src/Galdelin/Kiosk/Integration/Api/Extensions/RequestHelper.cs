@@ -10,7 +10,7 @@ public static class RequestHelper
     {
         var requestMessage = new HttpRequestMessage(httpMethod, urlPath)
         {
-            Content = JsonContent.CreateJsonContent(bodyObj)
+            Content = JsonContent.Create(bodyObj)
         };
 
         if (headers != null)

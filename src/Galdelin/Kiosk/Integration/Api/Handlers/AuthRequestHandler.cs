@@ -8,10 +8,10 @@ namespace Galdelin.Kiosk.Integration.Api.Handlers
     public class AuthRequestHandler : DelegatingHandler
     {
         private readonly IAuthTokenProvider _authTokenProvider;
-        private readonly global::Interfaces.Certificates.ICertificateAccessor _certificateAccessor;
+        private readonly global::Watchdog.Interfaces.Certificates.ICertificateAccessor _certificateAccessor;
         private const string SignatureHeader = "Sign";
 
-        public AuthRequestHandler(IAuthTokenProvider authTokenProvider, global::Interfaces.Certificates.ICertificateAccessor certificateAccessor) : base()
+        public AuthRequestHandler(IAuthTokenProvider authTokenProvider, global::Watchdog.Interfaces.Certificates.ICertificateAccessor certificateAccessor) : base()
         {
             _certificateAccessor = certificateAccessor;
             _authTokenProvider = authTokenProvider;

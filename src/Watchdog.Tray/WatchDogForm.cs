@@ -18,6 +18,8 @@ namespace WatchDog
         {
             if (disposing && (components != null))
             {
+                // Mono's NotifyIcon(IContainer) does not join the container; left to its finalizer, the process never ends.
+                notifyIcon1.Dispose();
                 components.Dispose();
             }
             base.Dispose(disposing);
