@@ -3,9 +3,8 @@
 # ones through xunit's console runner under Mono (their windows on a virtual X display).
 set -euo pipefail
 cd "$(dirname "$0")"
-export MONO_IOMAP=all
 dotnet build Watchdog.slnx
 dotnet test Watchdog.slnx --no-build
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-xvfb-run -a mono "$runner" \
-    tests/Watchdog.Service.Tests/bin/Debug/net48/Watchdog.Service.Tests.dll
+mono "$runner" tests/Watchdog.Service.Tests/bin/Debug/net48/Watchdog.Service.Tests.dll \
+    tests/Watchdog.Tray.Tests/bin/Debug/net48/Watchdog.Tray.Tests.dll

@@ -1,0 +1,4 @@
+#!/bin/sh
+# Stand-in for KillParkMountTalon6Gracefuly.exe, the park tool that WatchDog's Event starts:
+# records that it ran by appending a line to talon6.log in the working folder.
+echo "$(date '+%F %T') KillParkMountTalon6Gracefuly ran" >> talon6.log
