@@ -8,3 +8,4 @@ dotnet test Watchdog.slnx --no-build
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 mono "$runner" tests/Watchdog.Service.Tests/bin/Debug/net48/Watchdog.Service.Tests.dll \
     tests/Watchdog.Tray.Tests/bin/Debug/net48/Watchdog.Tray.Tests.dll
+TMPDIR=$(mktemp -d) MONO_IOMAP=all xvfb-run -a mono "$runner" tests/Watchdog.Heartbeat.Tests/bin/Debug/net48/Watchdog.Heartbeat.Tests.dll
