@@ -104,7 +104,7 @@ public static class NotificationManager
                     // Arguments go through ArgumentList, so a title or message with spaces or
                     // quotes reaches zenity as one argument each without shell quoting; the title
                     // is also what wmctrl uses later to find the window.
-                    var args = new[] { zenityType, zenityIcon, $"--title={title}", $"--text={message}", "--width=300", "--center", "--modal" };
+                    var args = new[] { zenityType, zenityIcon, $"--title={title}", $"--text={message}", "--width=300", "--modal" };
                     var startInfo = new ProcessStartInfo
                     {
                         FileName = "zenity",
@@ -230,7 +230,7 @@ public static class NotificationManager
                         _ => "--info"
                     };
 
-                    var args = new[] { zenityIcon, $"--title={title}", $"--text={message}", "--width=300", "--center", "--modal" };
+                    var args = new[] { zenityIcon, $"--title={title}", $"--text={message}", "--width=300", "--modal" };
                     var startInfo = new ProcessStartInfo
                     {
                         FileName = "zenity",
