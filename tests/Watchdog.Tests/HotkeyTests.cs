@@ -24,7 +24,7 @@ public class HotkeyTests
     [Theory]
     [InlineData("Win+Alt+F1")]
     [InlineData(" f1 + ALT+win ")]
-    public void Combination_is_normalised_and_fires_only_on_the_exact_held_set(string registered)
+    public void CombinationIsNormalisedAndFiresOnlyOnTheExactHeldSet(string registered)
     {
         using var manager = new HotkeyManager();
         var runs = 0;
@@ -47,7 +47,7 @@ public class HotkeyTests
     }
 
     [Fact]
-    public void Unregistered_combination_runs_nothing_until_the_held_set_matches()
+    public void UnregisteredCombinationRunsNothingUntilTheHeldSetMatches()
     {
         using var manager = new HotkeyManager();
         var runs = 0;
@@ -65,7 +65,7 @@ public class HotkeyTests
     }
 
     [Fact]
-    public void Register_adds_actions_unregister_removes_one_clear_removes_all()
+    public void RegisterAddsActionsUnregisterRemovesOneClearRemovesAll()
     {
         using var manager = new HotkeyManager();
         var log = new List<string>();
@@ -88,7 +88,7 @@ public class HotkeyTests
     }
 
     [Fact]
-    public void Pause_toggles_the_watcher_and_tells_the_remaining_time()
+    public void PauseTogglesTheWatcherAndTellsTheRemainingTime()
     {
         var config = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { ["Kiosk:PausedTimeoutMinutes"] = "5" })

@@ -78,7 +78,7 @@ public class UpdateTests : IDisposable
         new KioskIpcService(NullLogger<KioskIpcService>.Instance, kiosk), new ConfigStorageService());
 
     [Fact]
-    public async Task StableEqualToRunning_NoUpdateNeeded_NothingDownloaded()
+    public async Task StableEqualToRunningNoUpdateNeededNothingDownloaded()
     {
         _stable = _current;
 
@@ -90,7 +90,7 @@ public class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task NewerStable_Unpacks_SwitchesScript_SavesLastUpdated_ShutsKioskDown()
+    public async Task NewerStableUnpacksSwitchesScriptSavesLastUpdatedShutsKioskDown()
     {
         _stable = Next;
         var kiosk = new FakeKiosk("shutdown_ok");
@@ -107,7 +107,7 @@ public class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task KioskNotAnswering_RunsForcedOsRestart()
+    public async Task KioskNotAnsweringRunsForcedOsRestart()
     {
         _stable = Next;
         File.WriteAllText($"{_dir}/shutdown", $"#!/bin/sh\necho \"$@\" > {_dir}/shutdown.args\n");
@@ -128,7 +128,7 @@ public class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task RestartOsAfterUpdateFalse_StopsHostToRestartWatchdog()
+    public async Task RestartOsAfterUpdateFalseStopsHostToRestartWatchdog()
     {
         _stable = Next;
         var kiosk = new FakeKiosk("shutdown_ok");
@@ -151,7 +151,7 @@ public class UpdateTests : IDisposable
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public async Task FailedTry_LeavesScript_AndNextTryWaitsRetryTimeout(bool downloadFails)
+    public async Task FailedTryLeavesScriptAndNextTryWaitsRetryTimeout(bool downloadFails)
     {
         _stable = Next;
         _zipServed = !downloadFails;
