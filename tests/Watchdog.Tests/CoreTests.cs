@@ -49,11 +49,9 @@ public class CoreTests
         var watcher = new KioskAppWatcherService(new TestLogger<KioskAppWatcherService>(), new SettingsConfigData(logger, configuration));
 
         File.WriteAllText(file, """{ "Kiosk": { "FirstStarNoMutexTimeoutSeconds": 42 } }""");
-        for (var i = 0; i < 100 && !logger.Has("Kiosk:FirstStarNoMutexTimeoutSeconds = 42"); i++)
-            await Task.Delay(100);
+        await Wait.Until(() => logger.Has("Kiosk:FirstStarNoMutexTimeoutSeconds = 42"), 10);
 
         Assert.True(logger.Has("Configuration changed. Current values:"));
-        Assert.True(logger.Has("Kiosk:FirstStarNoMutexTimeoutSeconds = 42"));
         Assert.Equal(TimeSpan.FromSeconds(42), watcher.FirstStarNoMutexTimeout);
     }
 

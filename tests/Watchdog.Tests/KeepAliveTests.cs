@@ -18,13 +18,7 @@ public class KeepAliveTests
         return new ConfigurationBuilder().AddInMemoryCollection(data).Build();
     }
 
-    private static async Task Until(Func<bool> condition, double seconds = 5)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!condition() && sw.Elapsed.TotalSeconds < seconds)
-            await Task.Delay(100);
-        Assert.True(condition());
-    }
+    private static Task Until(Func<bool> condition, double seconds = 5) => Wait.Until(condition, seconds);
 
     private readonly string _guid = Guid.NewGuid().ToString();
     private readonly string _started = Path.GetTempFileName();

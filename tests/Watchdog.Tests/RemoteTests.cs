@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -39,7 +38,7 @@ public class RemoteTests
 
         public Server()
         {
-            var port = FreePort();
+            var port = Wait.FreePort();
             Url = $"http://localhost:{port}/api/";
             _listener.Prefixes.Add($"http://localhost:{port}/");
             _listener.Start();
@@ -70,15 +69,6 @@ public class RemoteTests
         public void Dispose() => _listener.Close();
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     private static X509Certificate2 NewCertificate() =>
         new CertificateRequest("CN=42", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
@@ -97,12 +87,7 @@ public class RemoteTests
         return (ActivatorUtilities.CreateInstance<RemoteControllerService>(services, log), services, log);
     }
 
-    private static async Task WaitFor(Func<bool> condition)
-    {
-        for (var i = 0; i < 150 && !condition(); i++)
-            await Task.Delay(100);
-        Assert.True(condition());
-    }
+    private static Task WaitFor(Func<bool> condition) => Wait.Until(condition, 15);
 
     private static T Unarchive<T>(byte[] archive)
     {
@@ -199,7 +184,7 @@ public class RemoteTests
     public async Task AnUnreachableServerSwitchesToTheNextAddress()
     {
         using var server = new Server();
-        var (service, services, _) = Create(NewCertificate(), $"http://localhost:{FreePort()}/api/", server.Url);
+        var (service, services, _) = Create(NewCertificate(), $"http://localhost:{Wait.FreePort()}/api/", server.Url);
         var urls = services.GetRequiredService<IApiClientUrlService>();
         var changes = new List<Uri>();
         urls.AddressChenged += (_, e) => changes.Add(e.Address);

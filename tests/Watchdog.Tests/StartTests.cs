@@ -23,13 +23,7 @@ public class StartTests
         return process;
     }
 
-    private static void WaitFor(Func<bool> condition)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!condition() && sw.Elapsed < TimeSpan.FromSeconds(30))
-            Thread.Sleep(100);
-        Assert.True(condition());
-    }
+    private static void WaitFor(Func<bool> condition) => Wait.Until(condition, 30).GetAwaiter().GetResult();
 
     private static void Terminate(Process process, StringWriter output)
     {

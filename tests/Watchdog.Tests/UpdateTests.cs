@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using Galdelin.Kiosk.Common.Options;
@@ -35,10 +34,7 @@ public class UpdateTests : IDisposable
     {
         Directory.CreateDirectory(Root + "settings");
         _storedLastUpdated = new ConfigStorageService().Get(Key);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = Wait.FreePort();
         _server.Prefixes.Add($"http://localhost:{port}/");
         _server.Start();
         _ = Task.Run(Serve);
