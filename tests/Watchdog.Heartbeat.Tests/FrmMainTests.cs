@@ -50,7 +50,9 @@ namespace Watchdog.Heartbeat.Tests
 
             Assert.InRange(elapsed, 1000, 2000);
             Assert.Equal("true", Flag());
-            Assert.Contains("I2C write port 3: 16, 10, 170", _console.ToString());
+            // frmMain picks the board by the OS's major version (5: TM1), under Mono the kernel's.
+            string write = Environment.OSVersion.Version.Major == 5 ? "I2C write port 1: 176, 0, 2" : "I2C write port 3: 16, 10, 170";
+            Assert.Contains(write, _console.ToString());
         }
 
         [Fact]
