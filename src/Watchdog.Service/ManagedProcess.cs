@@ -27,6 +27,7 @@ namespace Watchdog
             // Name must be the process name without the ".exe" extension; any matching instance,
             // in any session, counts as running.
             Process[] processes = Process.GetProcessesByName(Name);
+            foreach (Process process in processes) process.Dispose();
             if (processes.Length == 0) return false;
             return true;
         }
@@ -42,11 +43,13 @@ namespace Watchdog
             if (RunAs) info.Verb = "runas";
             info.Domain = "";
 
-            Process proc = Process.Start(info);
-            if (null == proc) return false;
-            // A process that exits at once is reported as a failed start.
-            if (proc.HasExited) return false;
-            return true;
+            using (Process proc = Process.Start(info))
+            {
+                if (null == proc) return false;
+                // A process that exits at once is reported as a failed start.
+                if (proc.HasExited) return false;
+                return true;
+            }
         }
     }
 }

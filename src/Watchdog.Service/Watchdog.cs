@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
@@ -82,6 +83,8 @@ namespace Watchdog
             serviceStatus.dwCurrentState = ServiceState.SERVICE_STOP_PENDING;
             serviceStatus.dwWaitHint = 100000;
             SetServiceStatus(ServiceHandle, ref serviceStatus);
+            // OnStart makes a new timer, so a stopped service checks nothing until it starts again.
+            timer.Stop();
             eventLog.WriteEntry("Watchdog OnStop");
             serviceStatus.dwCurrentState = ServiceState.SERVICE_STOPPED;
             SetServiceStatus(ServiceHandle, ref serviceStatus);
@@ -98,10 +101,17 @@ namespace Watchdog
             if (1 == eventId) timer.Interval = 60000;
             eventLog.WriteEntry(string.Format("Watchdog monitoring: {0}", eventId++));
             List<ManagedProcess> processList = null;            
-            // Configuration is reread on every tick; an exception from a bad entry escapes this
-            // handler, and the timer swallows it, so that tick writes nothing more.
-            processList = ProcessManager.GetManagedProceses();
-            ProcessManager.ManageProcesses(processList, eventLog);
+            // Configuration is reread on every tick; an exception from a bad entry ends that tick
+            // with an error entry, and the next tick tries again.
+            try
+            {
+                processList = ProcessManager.GetManagedProceses();
+                ProcessManager.ManageProcesses(processList, eventLog);
+            }
+            catch (Exception ex)
+            {
+                eventLog.WriteEntry(string.Format("Exception managing processes: {0}", ex), EventLogEntryType.Error);
+            }
         }
 
         [DllImport("advapi32.dll", SetLastError = true)]
