@@ -45,12 +45,13 @@ namespace WatchDog
         }
 
 		/// <summary>
-		/// Called from the UI, the polling thread and the tool threads, but writes to the shared
-		/// writer are not locked.
+		/// Called from the UI, the polling thread and the tool threads, so writes to the shared
+		/// writer take the lock one at a time.
 		/// </summary>
 		public void WriteLine(string message){			
 			Console.WriteLine(message);
-			w.WriteLine("{0}-{1}  {2}", DateTime.Now.ToShortDateString(),DateTime.Now.ToLongTimeString(), message);			
+			lock (_synlock)
+				w.WriteLine("{0}-{1}  {2}", DateTime.Now.ToShortDateString(),DateTime.Now.ToLongTimeString(), message);			
 		}
     }
 }

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
 using WatchDog;
 using Xunit;
 
@@ -71,6 +74,24 @@ namespace Watchdog.Tray.Tests
 			string dayFile = "C:\\Watchdog\\Logs\\Watchdog_" + DateTime.Now.ToString("yyMMdd") + ".log";
 			using (StreamReader r = new StreamReader(new FileStream(dayFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
 				Assert.Contains(message, r.ReadToEnd());
+		}
+
+		[Fact]
+		public void Logger_KeepsEveryLineWholeWhenThreadsWriteAtOnce()
+		{
+			string tag = Guid.NewGuid().ToString("N");
+			Thread[] threads = new Thread[4];
+			for (int t = 0; t < threads.Length; t++)
+			{
+				int n = t;
+				threads[t] = new Thread(() => { for (int i = 0; i < 1000; i++) Logger.GetLogger().WriteLine(tag + " " + n + " " + i); });
+				threads[t].Start();
+			}
+			foreach (Thread thread in threads) thread.Join();
+
+			string dayFile = "C:\\Watchdog\\Logs\\Watchdog_" + DateTime.Now.ToString("yyMMdd") + ".log";
+			using (StreamReader r = new StreamReader(new FileStream(dayFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+				Assert.Equal(4000, r.ReadToEnd().Split('\n').Count(l => Regex.IsMatch(l, "^\\S+-.+  " + tag + " \\d \\d+$")));
 		}
 	}
 }
