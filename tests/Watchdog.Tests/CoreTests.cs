@@ -46,13 +46,15 @@ public class CoreTests
         File.WriteAllText(file, """{ "Kiosk": { "FirstStarNoMutexTimeoutSeconds": 10 } }""");
         var configuration = new ConfigurationBuilder().AddJsonFile(file, optional: false, reloadOnChange: true).Build();
         var logger = new TestLogger<SettingsConfigData>();
-        var watcher = new KioskAppWatcherService(new TestLogger<KioskAppWatcherService>(), new SettingsConfigData(logger, configuration));
+        var settings = new SettingsConfigData(logger, configuration);
+        var watcher = new KioskAppWatcherService(new TestLogger<KioskAppWatcherService>(), settings);
 
-        File.WriteAllText(file, """{ "Kiosk": { "FirstStarNoMutexTimeoutSeconds": 42 } }""");
+        File.WriteAllText(file, """{ "Kiosk": { "FirstStarNoMutexTimeoutSeconds": 42, "NoRespondingTimeoutSeconds": 7 } }""");
         await Wait.Until(() => logger.Has("Kiosk:FirstStarNoMutexTimeoutSeconds = 42"), 10);
 
         Assert.True(logger.Has("Configuration changed. Current values:"));
         Assert.Equal(TimeSpan.FromSeconds(42), watcher.FirstStarNoMutexTimeout);
+        Assert.Equal(TimeSpan.FromSeconds(7), settings.NoRespondingTimeout);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -6,6 +7,7 @@ using SharpHook.Data;
 using Watchdog.App.Services;
 using Watchdog.Configuration;
 using Watchdog.Keyboard;
+using Watchdog.MessageBoxes;
 
 namespace Watchdog.Tests;
 
@@ -108,5 +110,27 @@ public class HotkeyTests
         config["Kiosk:PausedTimeoutMinutes"] = "five";
         Assert.StartsWith("Помилка: ", service.Pause());
         Assert.False(watcher.IsPaused);
+    }
+
+    [Fact]
+    public async Task ConfirmWithAWarningIconShowsTheDialogAndReportsYes()
+    {
+        var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 640x480x24") { RedirectStandardOutput = true })!;
+        var display = Environment.GetEnvironmentVariable("DISPLAY");
+        Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+        try
+        {
+            string? answer = null;
+            NotificationManager.ShowConfirm("Confirm test", "Stop?", NotificationButtons.YesNo, NotificationIcon.Warning, topMost: false,
+                onOk: () => answer = "yes", onCancel: () => answer = "no");
+            Process.Start("xdotool", ["search", "--sync", "--name", "^Confirm test$", "windowfocus", "--sync", "key", "Return"])!.WaitForExit(10000);
+            await Wait.Until(() => answer != null, 10);
+            Assert.Equal("yes", answer);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DISPLAY", display);
+            xvfb.Kill();
+        }
     }
 }

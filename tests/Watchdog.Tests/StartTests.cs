@@ -65,4 +65,19 @@ public class StartTests
         Assert.Equal(first.Id, PidFileHelper.ReadPid(WatchdogPathHelper.WatchdogPidPath));
         Terminate(first, output);
     }
+
+    [Fact]
+    public void InstanceMutexLeftByAHolderThatEndedIsTakenOver()
+    {
+        var guid = Guid.NewGuid();
+        Mutex? left = null;
+        var holder = new Thread(() => left = new Mutex(true, $"Global\\App-{guid}"));
+        holder.Start();
+        holder.Join();
+
+        using var manager = new Helpers.SingleInstanceManager(guid);
+
+        Assert.True(manager.IsSingleInstance);
+        GC.KeepAlive(left);
+    }
 }

@@ -31,12 +31,12 @@ public static class LoggerConfig
 
         // Переименовываем -1 файл логов (терминал неизвестен) в файл с айдишником терминала:
         var oldestLogFile = Directory.GetFiles(
-            loggerModel.LogPath, "app-watchdog--1-*.log")?.FirstOrDefault();
+            WatchdogPathHelper.LogPath, "app-watchdog--1-*.log")?.FirstOrDefault();
         // Only one unknown-terminal file is handled per start, and only when the id is not -1.
         if (!string.IsNullOrEmpty(oldestLogFile) && terminalId != -1)
         {
             var fileName = $"app-watchdog{kioskIdSuffix}-{DateTime.Now:yyyyMMdd}.log";
-            var newPath = Path.Combine(loggerModel.LogPath, fileName);
+            var newPath = Path.Combine(WatchdogPathHelper.LogPath, fileName);
             // If today's file for this terminal exists, the old content is appended to it and the
             // old file deleted; otherwise the old file is simply renamed.
             if (File.Exists(newPath))

@@ -83,7 +83,7 @@ namespace Watchdog.Configuration
         /// <summary>
         /// Час таймауту, очікування завершення Kiosk.App після не виконання IPC запиту.
         /// </summary>
-        public TimeSpan NoRespondingTimeout => TimeSpan.FromMinutes(_configuration.GetValue<int>("Kiosk:NoRespondingTimeoutSeconds", 5));
+        public TimeSpan NoRespondingTimeout => TimeSpan.FromSeconds(_configuration.GetValue<int>("Kiosk:NoRespondingTimeoutSeconds", 5));
 
         #endregion Kiosk
 

@@ -26,8 +26,16 @@ public class SingleInstanceManager : IDisposable
         );
 
         // A zero timeout returns at once: true means this process now owns the mutex, false means
-        // another process holds it.
-        _hasHandle = _mutex.WaitOne(0, false);
+        // another process holds it. A mutex left by a holder that ended without releasing it is
+        // owned by this process once the abandoned exception is thrown.
+        try
+        {
+            _hasHandle = _mutex.WaitOne(0, false);
+        }
+        catch (AbandonedMutexException)
+        {
+            _hasHandle = true;
+        }
     }
 
     public bool IsSingleInstance => _hasHandle;

@@ -82,6 +82,7 @@ public static class NotificationManager
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
+                bool answered = false;
                 try
                 {
                     // Преобразуем тип окна
@@ -92,13 +93,14 @@ public static class NotificationManager
                         _ => "--info"
                     };
 
-                    // Преобразуем иконку
+                    // Преобразуем иконку: the dialog type is already set above, so the icon goes
+                    // in as --icon-name, and zenity gets one dialog type only.
                     string zenityIcon = icon switch
                     {
-                        NotificationIcon.Warning => "--warning",
-                        NotificationIcon.Error => "--error",
-                        NotificationIcon.Information => "--info",
-                        _ => "--question"
+                        NotificationIcon.Warning => "--icon-name=dialog-warning",
+                        NotificationIcon.Error => "--icon-name=dialog-error",
+                        NotificationIcon.Information => "--icon-name=dialog-information",
+                        _ => "--icon-name=dialog-question"
                     };
 
                     // Arguments go through ArgumentList, so a title or message with spaces or
@@ -161,7 +163,7 @@ public static class NotificationManager
                             raise.EnvironmentVariables["DISPLAY"] = display;
                             if (!string.IsNullOrEmpty(xauth))
                                 raise.EnvironmentVariables["XAUTHORITY"] = xauth;
-                            Process.Start(raise);
+                            Process.Start(raise)?.Dispose();
                         });
                     }
 
@@ -169,6 +171,7 @@ public static class NotificationManager
                     process?.WaitForExit();
 
                     // zenity возвращает 0 при OK/Yes, иначе считаем отменой
+                    answered = true;
                     if (process?.ExitCode == 0)
                         onOk?.Invoke();
                     else
@@ -178,10 +181,12 @@ public static class NotificationManager
                 {
                     // В случае ошибки (например, zenity не установлен) просто вызываем onCancel
                     Log.Warning("[ERROR] " + ex.Message);
-                    // A failure to start zenity, or any other exception in this branch, is logged
-                    // and treated as cancel; Process.Start returning null also ends in onCancel,
-                    // because the null ExitCode is not equal to 0.
-                    onCancel?.Invoke();
+                    // A failure to start zenity, or any other exception before the answer, is
+                    // logged and treated as cancel; an exception from a callback is only logged, so
+                    // one answer runs one callback. Process.Start returning null also ends in
+                    // onCancel, because the null ExitCode is not equal to 0.
+                    if (!answered)
+                        onCancel?.Invoke();
                 }
             }
         });
@@ -255,7 +260,7 @@ public static class NotificationManager
                     if (!string.IsNullOrEmpty(xauth))
                         startInfo.EnvironmentVariables["XAUTHORITY"] = xauth;
 
-                    var process = Process.Start(startInfo);
+                    using var process = Process.Start(startInfo);
 
                     // === Поднимаем окно поверх остальных после его появления ===
                     if (topMost)
@@ -275,7 +280,7 @@ public static class NotificationManager
                             raise.EnvironmentVariables["DISPLAY"] = display;
                             if (!string.IsNullOrEmpty(xauth))
                                 raise.EnvironmentVariables["XAUTHORITY"] = xauth;
-                            Process.Start(raise);
+                            Process.Start(raise)?.Dispose();
                         });
                     }
 

@@ -161,7 +161,7 @@ public class KioskAppWatcherService : IHostedService, IDisposable
         if (!mutexPresent)
         {
           // The first launch attempt after the service starts uses FirstStarNoMutexTimeout, and
-          // every later attempt uses NoMutexTimeout.
+          // every later attempt, or any after the mutex was once seen, uses NoMutexTimeout.
           var timeoutForThisCase = _isFirstStart ? FirstStarNoMutexTimeout : NoMutexTimeout;
 
           if (_restartRequested)
@@ -242,6 +242,7 @@ public class KioskAppWatcherService : IHostedService, IDisposable
 
           _logger.LogDebug("Kiosk mutex present.");
           _failedStartsCount = 0;
+          _isFirstStart = false;
         }
 
         // A cancelled delay throws into the catch below, and the while condition then sees the
@@ -311,9 +312,10 @@ public class KioskAppWatcherService : IHostedService, IDisposable
         CreateNoWindow = true,
       };
 
-      // The started process is neither kept nor awaited. Success means only that Process.Start did
-      // not throw; on failure, error holds the exception message for the log.
-      Process.Start(psi);
+      // The started process is neither kept nor awaited; its handle is released at once. Success
+      // means only that Process.Start did not throw; on failure, error holds the exception message
+      // for the log.
+      Process.Start(psi)?.Dispose();
       return true;
     }
     catch (Exception ex)

@@ -202,6 +202,8 @@ namespace Galdelin.Kiosk.Integration.Api.Extensions
         {
             var response = await httpClient.SendAsync(request, token);
 
+            if (!response.IsSuccessStatusCode)
+                response.Dispose(); //the caller gets only the exception below
             response.EnsureSuccessStatusCode(); //process only succeded request
             return response;
         }
