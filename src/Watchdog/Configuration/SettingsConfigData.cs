@@ -60,7 +60,7 @@ namespace Watchdog.Configuration
 
         public string ExecutablePath => _configuration.GetValue<string>("Kiosk:ExecutablePath") ?? Consts.DefaultKioskExecutablePath;
 
-        public string Arguments => _configuration.GetValue<string>("Kiosk:Arguments") ?? string.Empty;
+        public string Arguments => _configuration.GetValue<string>("Kiosk:Arguments") ?? Consts.DefaultKioskArguments;
 
         /// <summary>
         /// Час недоступності Kiosk.App

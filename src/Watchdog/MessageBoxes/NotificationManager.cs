@@ -209,9 +209,9 @@ public static class NotificationManager
                 // Win32 MessageBox с одной кнопкой — используем отдельный поток с ApartmentState.STA!
                 var thread = new Thread(() =>
                 {
-                    // 0 is MB_OK, a single OK button, so only the icon bits and the topMost bits
-                    // are added.
-                    uint type = 0x00000000 | (uint)icon;
+                    // Ok (0, MB_OK) is a single OK button, so only the icon bits and the topMost
+                    // bits are added.
+                    uint type = (uint)NotificationButtons.Ok | (uint)icon;
                     if (topMost)
                         type |= MB_SYSTEMMODAL | MB_TOPMOST | MB_FOREGROUND;
                     MessageBoxW(nint.Zero, message, title, type);

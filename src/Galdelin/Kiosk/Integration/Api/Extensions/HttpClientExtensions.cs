@@ -106,7 +106,7 @@ namespace Galdelin.Kiosk.Integration.Api.Extensions
 
         public static KioskApiResult GetBaseKioskApiResult(this BaseApiResponse response)
         {
-            if (response.ResponseCode == 100)
+            if (response.ResponseCode == (int)ApiStatusCode.Ok)
             {
                 return new KioskApiResult { Error = false };
             }
@@ -147,7 +147,7 @@ namespace Galdelin.Kiosk.Integration.Api.Extensions
             BaseApiResponse responseData, 
             CancellationToken token = default)
         {
-            if (responseData.ResponseCode == 100)
+            if (responseData.ResponseCode == (int)ApiStatusCode.Ok)
             {
                 return new KioskApiResult { Error = false };
             }

@@ -1,3 +1,5 @@
+using Galdelin.Kiosk.Integration.Api.Consts;
+
 namespace Galdelin.Kiosk.Integration.Api.Extensions
 {
     public static class HttpRequestOptionsExtensions
@@ -28,7 +30,7 @@ namespace Galdelin.Kiosk.Integration.Api.Extensions
         public static void SetIgnoreAuth(this HttpRequestMessage requestMessage)
         {
             requestMessage?.Options.Set(
-                new HttpRequestOptionsKey<bool>("IgnoreAuthRequestHandler"),
+                new HttpRequestOptionsKey<bool>(RequestOptionsKeys.IgnoreAuthRequestHandler),
                 true);
         }
 
@@ -36,7 +38,7 @@ namespace Galdelin.Kiosk.Integration.Api.Extensions
         {
             return TryGetOption(
                 requestMessage,
-                "IgnoreAuthRequestHandler",
+                RequestOptionsKeys.IgnoreAuthRequestHandler,
                 out bool ignore)
                    && ignore;
         }

@@ -21,10 +21,10 @@ namespace Galdelin.Kiosk.Integration.Api.Handlers
         {
             if(!request.IgnoreAuth())
             {
-                if (!request.Headers.Contains("City24Auth"))
+                if (!request.Headers.Contains(Constants.RequestAuthHeader))
                 {
                     var token = await _authTokenProvider.GetTokenAsync(cancellationToken);
-                    request.Headers.Add("City24Auth", token);
+                    request.Headers.Add(Constants.RequestAuthHeader, token);
                 }
 
                 if (!request.Headers.Contains(SignatureHeader)
