@@ -181,7 +181,7 @@ public class Program
         builder.AddJsonFile("appsettings.json", optional: false, reloadOnChange: true);
 
         // Для разных ОС - свои appsettings.[os].json
-        if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
             // The OS-specific bundled file is required, so a missing one makes Build throw and
             // startup fail.

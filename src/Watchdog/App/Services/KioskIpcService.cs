@@ -32,7 +32,7 @@ public class KioskIpcService
     }
     catch (Exception ex)
     {
-      _logger.Error(ex, (string)null!);
+      _logger.Error(ex);
       return false;
     }
   }
@@ -46,7 +46,7 @@ public class KioskIpcService
     }
     catch (Exception ex)
     {
-      _logger.Error(ex, (string)null!);
+      _logger.Error(ex);
       return false;
     }
   }

@@ -70,9 +70,7 @@ namespace Galdelin.Kiosk.Integration.Api.Encryption
                 .Concat(encryptedDataBluk)
                 .ToArray();
 
-            var result = Convert.ToBase64String(encryptedDataFull);
-
-            return result;
+            return Convert.ToBase64String(encryptedDataFull);
         }
 
         private static byte[] GetRandomBytes()

@@ -16,8 +16,7 @@ namespace Galdelin.Kiosk.Integration.Api.Extensions
             var request = CreateRequest(baseUrl, HttpMethod.Get, queryParams, headers);
 
             var response = await httpClient.SendRequestAsync(request, cancellationToken);
-            var content = await response.ReadJsonAsync<TResponse>(cancellationToken);
-            return content;
+            return await response.ReadJsonAsync<TResponse>(cancellationToken);
         }
 
         public static async Task<KioskApiResult<TResponse>> GetAndCheckResponseAsync<TResponse>(this HttpClient httpClient,string baseUrl, 
@@ -27,8 +26,7 @@ namespace Galdelin.Kiosk.Integration.Api.Extensions
             var request = CreateRequest(baseUrl, HttpMethod.Get, queryParams, headers);
             var response = await httpClient.SendRequestAsync(request, cancellationToken);
             var data = await response.ReadJsonAsync<TResponse>(cancellationToken);
-            var result = await response.GetKioskApiResultAsync(data, cancellationToken);
-            return result;
+            return await response.GetKioskApiResultAsync(data, cancellationToken);
         }
 
         public static async Task<KioskApiResult<TResponse>> PostAndCheckResponseAsync<TResponse, TRequest>(this HttpClient httpClient,string baseUrl,TRequest requestData, Dictionary<string, string>? headers = null, CancellationToken cancellationToken = default)
@@ -48,8 +46,7 @@ namespace Galdelin.Kiosk.Integration.Api.Extensions
 
             var response = await httpClient.SendAsync(request, cancellationToken);
 
-            var result = await response.ReadKioskApiResultJsonAsync<TResponse>(cancellationToken);
-            return result;
+            return await response.ReadKioskApiResultJsonAsync<TResponse>(cancellationToken);
         }
 
         public static async Task<TResponse> PostAsync<TResponse, TRequest>(this HttpClient httpClient, string baseUrl, TRequest requestData, Dictionary<string, string>? headers = null, CancellationToken cancellationToken = default) 
@@ -68,8 +65,7 @@ namespace Galdelin.Kiosk.Integration.Api.Extensions
             }
 
             var response = await httpClient.SendAsync(request, cancellationToken);
-            var result = await response.ReadJsonAsync<TResponse>(cancellationToken);
-            return result;
+            return await response.ReadJsonAsync<TResponse>(cancellationToken);
         }
 
         public static Task<HttpResponseMessage> PostAsJsonWithCertificateAsync<T>(

@@ -2,16 +2,17 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Galdelin.Kiosk.Integration.Api.Extensions;
 using Galdelin.Kiosk.Processing.Certificates.Common.Exceptions;
+using Watchdog.Interfaces.Certificates;
 
 namespace Galdelin.Kiosk.Integration.Api.Handlers
 {
     public class AuthRequestHandler : DelegatingHandler
     {
         private readonly IAuthTokenProvider _authTokenProvider;
-        private readonly global::Watchdog.Interfaces.Certificates.ICertificateAccessor _certificateAccessor;
+        private readonly ICertificateAccessor _certificateAccessor;
         private const string SignatureHeader = "Sign";
 
-        public AuthRequestHandler(IAuthTokenProvider authTokenProvider, global::Watchdog.Interfaces.Certificates.ICertificateAccessor certificateAccessor) : base()
+        public AuthRequestHandler(IAuthTokenProvider authTokenProvider, ICertificateAccessor certificateAccessor) : base()
         {
             _certificateAccessor = certificateAccessor;
             _authTokenProvider = authTokenProvider;
@@ -35,8 +36,7 @@ namespace Galdelin.Kiosk.Integration.Api.Handlers
                 }
             }
 
-            var response = await base.SendAsync(request, cancellationToken);
-            return response;
+            return await base.SendAsync(request, cancellationToken);
         }
 
         private async Task<string> SignAsync(HttpContent httpContent, CancellationToken token)
@@ -56,8 +56,6 @@ namespace Galdelin.Kiosk.Integration.Api.Handlers
             }
 
             var bytesToSign = await httpContent.ReadAsByteArrayAsync(token);
-
-            var stringToSign = await httpContent.ReadAsStringAsync(token);
 
             var signed = rsaKey.SignData(
                 bytesToSign,

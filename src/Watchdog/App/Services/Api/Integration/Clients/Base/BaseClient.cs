@@ -78,8 +78,7 @@ internal abstract class BaseClient : IBaseClient, IDisposable
     /// </summary>
     protected virtual HttpClient RecreateClient()
     {
-        var newHttpClient = HttpClientFactory.CreateClient(ClientInterfaceType.Name);
-        return newHttpClient;
+        return HttpClientFactory.CreateClient(ClientInterfaceType.Name);
     }
 
     /// <summary>
