@@ -27,7 +27,7 @@ namespace Watchdog
             this.MinimizeBox = false;
             this.Name = "frmMain";
             this.Text = "Watchdog";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.frmMain_Load);
             this.ResumeLayout(false);
         }
     }

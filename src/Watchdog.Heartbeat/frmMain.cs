@@ -25,7 +25,7 @@ namespace Watchdog
         {
             InitializeComponent();
         }
-        private void Form1_Load(object sender, EventArgs e)
+        private void frmMain_Load(object sender, EventArgs e)
         {
             // Opened for reading; the queue name must match the one the main application writes
             // its beats to.

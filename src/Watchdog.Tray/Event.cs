@@ -25,59 +25,59 @@ namespace WatchDog
 		//2 - ParkMountTalon6Immediately
 		public int CheckEvent()
 		{
-			string seriallogpath = "C:\\Watchdog\\";
+			string eventpath = "C:\\Watchdog\\";
 
 			try
 			{
-				   if (File.Exists(seriallogpath + "EventOccurUtilityFailure.txt")){ 
+				   if (File.Exists(eventpath + "EventOccurUtilityFailure.txt")){ 
 					eventfile = "EventOccurUtilityFailure.txt";
 					_logger.WriteLine("EventOccurUtilityFailure.txt");				
 					// Deleting the file is what stops the same alarm from firing again on the next
 					// one-second poll; if Delete throws, the catch returns 0 even though eventfile
 					// is already set.
-					File.Delete(seriallogpath + "EventOccurUtilityFailure.txt");
+					File.Delete(eventpath + "EventOccurUtilityFailure.txt");
 					return 1; 
 				}
-				if (File.Exists(seriallogpath + "EventOccurRuntimeInsufficient.txt")){ 
+				if (File.Exists(eventpath + "EventOccurRuntimeInsufficient.txt")){ 
 					eventfile = "EventOccurRuntimeInsufficient.txt";
 					_logger.WriteLine("EventOccurRuntimeInsufficient.txt");				
-					File.Delete(seriallogpath + "EventOccurRuntimeInsufficient.txt");
+					File.Delete(eventpath + "EventOccurRuntimeInsufficient.txt");
 					return 2; 
 				}	
-				if (File.Exists(seriallogpath + "EventOccurBatteryCriticalLow.txt")){ 
+				if (File.Exists(eventpath + "EventOccurBatteryCriticalLow.txt")){ 
 					eventfile = "EventOccurBatteryCriticalLow.txt";
 					_logger.WriteLine("EventOccurBatteryCriticalLow.txt");				
-					File.Delete(seriallogpath + "EventOccurBatteryCriticalLow.txt");
+					File.Delete(eventpath + "EventOccurBatteryCriticalLow.txt");
 					return 3; 
 				}	
-				if (File.Exists(seriallogpath + "EventOccurBatteryExhausted.txt")){ 
+				if (File.Exists(eventpath + "EventOccurBatteryExhausted.txt")){ 
 					eventfile = "EventOccurBatteryExhausted.txt";
 					_logger.WriteLine("EventOccurBatteryExhausted.txt");				
-					File.Delete(seriallogpath + "EventOccurBatteryExhausted.txt");
+					File.Delete(eventpath + "EventOccurBatteryExhausted.txt");
 					return 4; 
 				}	
-				if (File.Exists(seriallogpath + "EventOccurCapacityInsufficient.txt")){ 
+				if (File.Exists(eventpath + "EventOccurCapacityInsufficient.txt")){ 
 					eventfile = "EventOccurCapacityInsufficient.txt";
 					_logger.WriteLine("EventOccurCapacityInsufficient.txt");				
-					File.Delete(seriallogpath + "EventOccurCapacityInsufficient.txt");
+					File.Delete(eventpath + "EventOccurCapacityInsufficient.txt");
 					return 5; 
 				}
-				if (File.Exists(seriallogpath + "EventOccurRuntimeWillExhaust.txt")){ 
+				if (File.Exists(eventpath + "EventOccurRuntimeWillExhaust.txt")){ 
 					eventfile = "EventOccurRuntimeWillExhaust.txt";
 					_logger.WriteLine("EventOccurRuntimeWillExhaust.txt");				
-					File.Delete(seriallogpath + "EventOccurRuntimeWillExhaust.txt");
+					File.Delete(eventpath + "EventOccurRuntimeWillExhaust.txt");
 					return 6; 
 				}	
-				if (File.Exists(seriallogpath + "EventOccurShutdownTimeInsufficient.txt")){ 
+				if (File.Exists(eventpath + "EventOccurShutdownTimeInsufficient.txt")){ 
 					eventfile = "EventOccurShutdownTimeInsufficient.txt";
 					_logger.WriteLine("EventOccurShutdownTimeInsufficient.txt");				
-					File.Delete(seriallogpath + "EventOccurShutdownTimeInsufficient.txt");
+					File.Delete(eventpath + "EventOccurShutdownTimeInsufficient.txt");
 					return 7; 
 				}	
-				if (File.Exists(seriallogpath + "EventFinishUtilityFailure.txt")){ 
+				if (File.Exists(eventpath + "EventFinishUtilityFailure.txt")){ 
 					eventfile = "EventFinishUtilityFailure.txt";
 					_logger.WriteLine("EventFinishUtilityFailure.txt");		
-					File.Delete(seriallogpath + "EventFinishUtilityFailure.txt");
+					File.Delete(eventpath + "EventFinishUtilityFailure.txt");
 					return 10; 
 				}
 				// An empty eventfile means nothing found; the form skips listing empty strings.

@@ -17,7 +17,7 @@ using Watchdog.DependencyInjection.Registrators;
 
 namespace Watchdog.Tests;
 
-// Issue 7 through WatchdogUpdateManager and the real downloader against a loopback update server.
+// Self-update through WatchdogUpdateManager and the real downloader against a loopback update server.
 public class UpdateTests : IDisposable
 {
     private const string Key = "WatchDogInfo.LastUpdated", Root = "/opt/galdelin.watchdog/";

@@ -213,7 +213,7 @@ namespace Watchdog.App.Services
 
         #endregion OnPressKeys
 
-        #region IHostedService Implementation 2
+        #region IHostedService Implementation
 
         /// <summary>
         /// Коректно зупиняє службу і звільняє ресурси хуків.
@@ -230,7 +230,7 @@ namespace Watchdog.App.Services
             return Task.CompletedTask;
         }
 
-        #endregion IHostedService Implementation 2
+        #endregion IHostedService Implementation
 
         #region IDisposable Implementation
 

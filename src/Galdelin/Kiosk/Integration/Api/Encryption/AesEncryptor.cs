@@ -63,11 +63,11 @@ namespace Galdelin.Kiosk.Integration.Api.Encryption
                 cs.Write(dataToEncrypt);
             }
 
-            byte[] encryptedDataBluk = ms.ToArray();
+            byte[] encryptedDataBulk = ms.ToArray();
 
             byte[] encryptedDataFull = aesKeyIvSalt
                 .Concat(initializationVector)
-                .Concat(encryptedDataBluk)
+                .Concat(encryptedDataBulk)
                 .ToArray();
 
             return Convert.ToBase64String(encryptedDataFull);
